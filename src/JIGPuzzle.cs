@@ -608,10 +608,9 @@ namespace JIGPuzzles
             isPlaying = false;
             isPaused = false;
             _media.ToolTip = string.Empty;
-            // Clearing Source empties Path, so the Failed event always carries an empty message.
             _media.Source = null;
 
-            EventMedia?.Invoke(this, new MediaEventArgs(MediaEventArgs.EndState.Failed, this.Path));
+            EventMedia?.Invoke(this, new MediaEventArgs(MediaEventArgs.EndState.Failed, _fileName));
         }
 
         public async void MediaOpen(string file, bool bscramble)

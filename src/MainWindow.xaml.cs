@@ -369,7 +369,7 @@ namespace JIGPuzzles
                         if (File.Exists(pth2)) File.Copy(pth2, path, true);
                         else
                         {
-                            BitmapImage qq = new BitmapImage(new Uri(@"pack://application:,,,/Resources/music.png"));
+                            BitmapImage qq = new BitmapImage(new Uri(@"pack://application:,,,/Images/music.png"));
                             using (FileStream fs = new FileStream(path, FileMode.Create))
                             {
                                 PngBitmapEncoder encoder = new PngBitmapEncoder();

@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
+using FileThumbnail;
 
 namespace ControlLibrary
 {
@@ -34,7 +35,7 @@ namespace ControlLibrary
             for (int i = 0; i < monitors.Count; i++)
             {
                 NativeMethods.RECT r = monitors[i];
-                Save(Capture(r), FileName(i));
+                ThumbnailImage.SceneToFile(FileName(i), Capture(r));
                 captured.Add((new Rect(r.Left, r.Top, r.Right - r.Left, r.Bottom - r.Top), FileName(i)));
             }
 
@@ -87,14 +88,6 @@ namespace ControlLibrary
                 NativeMethods.DeleteDC(memDC);
                 NativeMethods.ReleaseDC(IntPtr.Zero, screenDC);
             }
-        }
-
-        private static void Save(BitmapSource image, string file)
-        {
-            var encoder = new PngBitmapEncoder();
-            encoder.Frames.Add(BitmapFrame.Create(image));
-            using FileStream fs = new FileStream(file, FileMode.Create);
-            encoder.Save(fs);
         }
     }
 }

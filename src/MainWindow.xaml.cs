@@ -419,6 +419,7 @@ namespace JIGPuzzles
         {
             if (null == SystemMenu) return;
             SystemMenu.PlacementTarget = this;
+            SystemMenu.CustomPopupPlacementCallback = placePopup;
 
             System.Windows.Controls.MenuItem? item = ((System.Windows.Controls.ItemsControl)SystemMenu).Items[4] as System.Windows.Controls.MenuItem;
             if (null != item) item.IsEnabled = true;

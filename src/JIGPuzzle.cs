@@ -411,9 +411,8 @@ namespace JIGPuzzles
                 {
                     if (!_pieces[i].IsSolved())
                     {
-                        // The delay is scaled by the piece's list index, so pieces further down
-                        // the list wait longer before they move.
-                        _pieces[i].AnimateToStartPosition(this.AutoSolveAnimationDuration, i * this.AutoSolveAnimationDelayIncrement);
+                        // A single piece moves after one delay step, wherever it is in the list.
+                        _pieces[i].AnimateToStartPosition(this.AutoSolveAnimationDuration, this.AutoSolveAnimationDelayIncrement);
                         break;
                     }
                 }
@@ -588,8 +587,8 @@ namespace JIGPuzzles
             var e = _board.Children.GetEnumerator();
             while (e.MoveNext())
             {
-                Rectangle? item = e.Current as Rectangle;
-                if (item != null) item.Fill = brs;
+                Border? item = e.Current as Border;
+                if (item != null) item.Background = brs;
             }
         }
 

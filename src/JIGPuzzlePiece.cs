@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -269,7 +270,7 @@ namespace JIGPuzzles
             e.TranslationBehavior.DesiredDeceleration = 0.00096;
 
             // decrease the speed of the Expansion behavior over time
-            e.ExpansionBehavior.DesiredDeceleration = 0.1 * 96;
+            e.ExpansionBehavior.DesiredDeceleration = 0.1 * 96 / (1000.0 * 1000.0);
 
             // decrease the speed of the Rotation behavior over time (degrees/millisecond^2)
             e.RotationBehavior.DesiredDeceleration = 720 / 1000000.0;
@@ -370,10 +371,12 @@ namespace JIGPuzzles
 
         private void Restore()
         {
-            // This undoes the dimming only. It leaves the toggle flag as it is.
+            // This undoes the dimming and resets the toggle flag, so the next right click dims
+            // again.
             if (!_bVisibility && null != _mediaBrush)
             {
                 _mediaBrush.Opacity = 1.0;
+                _bVisibility = true;
             }
         }
 
@@ -506,7 +509,7 @@ namespace JIGPuzzles
             leftAnimation.Duration = duration;
             leftAnimation.BeginTime = delayTimneSpan;
             leftAnimation.EasingFunction = easingFunction;
-            leftAnimation.FillBehavior = FillBehavior.Stop;
+            leftAnimation.FillBehavior = FillBehavior.HoldEnd;
             Storyboard.SetTarget(leftAnimation, this);
             Storyboard.SetTargetProperty(leftAnimation, new PropertyPath("(Canvas.Left)"));
             animationStoryboard.Children.Add(leftAnimation);
@@ -517,7 +520,7 @@ namespace JIGPuzzles
             topAnimation.Duration = duration;
             topAnimation.BeginTime = delayTimneSpan;
             topAnimation.EasingFunction = easingFunction;
-            topAnimation.FillBehavior = FillBehavior.Stop;
+            topAnimation.FillBehavior = FillBehavior.HoldEnd;
             Storyboard.SetTarget(topAnimation, this);
             Storyboard.SetTargetProperty(topAnimation, new PropertyPath("(Canvas.Top)"));
             animationStoryboard.Children.Add(topAnimation);
@@ -543,12 +546,14 @@ namespace JIGPuzzles
             if (null == _rotation)
                 return;
 
-            // The current values are read before the rotation animation is removed, then written
-            // back as local values, so the piece keeps the angle it reached.
+            // The current values are read before the animations are removed, then written back
+            // as local values, so the piece keeps the position and angle it reached.
             double left = Canvas.GetLeft(this);
             double top = Canvas.GetTop(this);
             double rotation = _rotation.Angle;
             _rotation.BeginAnimation(RotateTransform.AngleProperty, null);
+            BeginAnimation(Canvas.LeftProperty, null);
+            BeginAnimation(Canvas.TopProperty, null);
 
             Canvas.SetLeft(this, left);
             Canvas.SetTop(this, top);
@@ -645,9 +650,9 @@ namespace JIGPuzzles
                 // Snapping also resets the scale to exactly 1.
                 Transform(angle, 1.0);
 
-                // A snap onto the start corner clears the moved flag, so IsSolved then returns
-                // true whatever the angle is.
-                if ((position.X - nubSize) == _startPosition.X && (position.Y - nubSize) == _startPosition.Y) _bMoved = false;
+                // An upright snap onto the start corner clears the moved flag, so IsSolved then
+                // returns true; a piece snapped upside down stays unsolved.
+                if ((position.X - nubSize) == _startPosition.X && (position.Y - nubSize) == _startPosition.Y && 0 == angle) _bMoved = false;
                 else  _bMoved = true;
 
             }
@@ -798,13 +803,13 @@ namespace JIGPuzzles
             // Each side begins a cubic curve segment. The points of that side follow, separated by
             // spaces.
             geometry  += "C";
-                foreach (Point point in topStartPoints)     geometry  += $"{point} ";
+                foreach (Point point in topStartPoints)     geometry  += $"{point.ToString(CultureInfo.InvariantCulture)} ";
                     geometry          += "C";
-            foreach (Point point in rightStartPoints)       geometry  += $"{point} ";
+            foreach (Point point in rightStartPoints)       geometry  += $"{point.ToString(CultureInfo.InvariantCulture)} ";
                     geometry          += "C";
-            foreach (Point point in bottomStartPoints)      geometry  += $"{point} ";
+            foreach (Point point in bottomStartPoints)      geometry  += $"{point.ToString(CultureInfo.InvariantCulture)} ";
                     geometry          += "C";
-            foreach (Point point in leftStartPoints)        geometry  += $"{point} ";
+            foreach (Point point in leftStartPoints)        geometry  += $"{point.ToString(CultureInfo.InvariantCulture)} ";
 
             return geometry;
         }

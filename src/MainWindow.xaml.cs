@@ -480,6 +480,8 @@ namespace JIGPuzzles
                 handled = true;
             }
 
+            if (msg == WM_SIZE) isMaximized = wParam.ToInt32() == SIZE_MAXIMIZED;
+
             // The size and move messages below matter only in see-through mode, where the
             // background is a copy of the screen behind the window.
             if (!Transparency) return IntPtr.Zero;
@@ -1172,9 +1174,9 @@ namespace JIGPuzzles
         private async Task RemakePieces()
         {
             string curMedia = puzzle1.Path;
-            // Keeps the current position so reopening the media after rebuilding resumes at the
-            // same spot.
-            BeforePos = puzzle1.Position;
+            // Keeps the current position as the start time, which the Open handler takes up, so
+            // reopening the media after rebuilding resumes at the same spot.
+            if (UseControl) App.StartTime = puzzle1.Position;
             puzzle1.RemakePieces();
             expVideo.Visibility = Visibility.Collapsed;
             if (0 < curMedia.Length) await OpenMedia(curMedia, false);

@@ -490,11 +490,11 @@ namespace JIGPuzzles
             {
                 switch (wParam.ToInt32())
                 {
-                    case SIZE_RESTORED: isMaximized = false; SetTransparent(); break;
-                    case SIZE_MAXIMIZED: isMaximized = true; SetTransparent(); break;
+                    case SIZE_RESTORED: SetTransparent(); break;
+                    case SIZE_MAXIMIZED: SetTransparent(); break;
                     // On minimize the screen is captured again after a delay, once the window is
                     // out of the way, so restoring has a fresh background.
-                    case SIZE_MINIMIZED: isMaximized = false; Capture(800); break;
+                    case SIZE_MINIMIZED: Capture(800); break;
                     default: break;
                 }
             }

@@ -89,7 +89,7 @@ namespace JIGPuzzles
 
         #endregion
 
-        #region eunm
+        #region enum
 
         public enum PuzzlePieceType
         {
@@ -403,7 +403,7 @@ namespace JIGPuzzles
             Storyboard animationStoryboard = new Storyboard();
 
             Duration duration = new Duration(TimeSpan.FromMilliseconds(animationDuration));
-            TimeSpan delayTimneSpan = TimeSpan.FromMilliseconds(delay);
+            TimeSpan delayTimeSpan = TimeSpan.FromMilliseconds(delay);
 
             CubicEase easingFunction = new CubicEase();
             easingFunction.EasingMode = EasingMode.EaseIn;
@@ -412,7 +412,7 @@ namespace JIGPuzzles
             leftAnimation.From = Canvas.GetLeft(this);
             leftAnimation.To = _startPosition.X;
             leftAnimation.Duration = duration;
-            leftAnimation.BeginTime = delayTimneSpan;
+            leftAnimation.BeginTime = delayTimeSpan;
             leftAnimation.EasingFunction = easingFunction;
             // With FillBehavior.Stop the position stops being held by the animation when it ends.
             // The Completed handler then writes the final position as a local value.
@@ -425,7 +425,7 @@ namespace JIGPuzzles
             topAnimation.From = Canvas.GetTop(this);
             topAnimation.To = _startPosition.Y;
             topAnimation.Duration = duration;
-            topAnimation.BeginTime = delayTimneSpan;
+            topAnimation.BeginTime = delayTimeSpan;
             topAnimation.EasingFunction = easingFunction;
             topAnimation.FillBehavior = FillBehavior.Stop;
             Storyboard.SetTarget(topAnimation, this);
@@ -436,7 +436,7 @@ namespace JIGPuzzles
             angleAnimation.From = _rotation.Angle;
             angleAnimation.To = 0;
             angleAnimation.Duration = duration;
-            angleAnimation.BeginTime = delayTimneSpan;
+            angleAnimation.BeginTime = delayTimeSpan;
             angleAnimation.EasingFunction = easingFunction;
             Storyboard.SetTarget(angleAnimation, _rotation);
             Storyboard.SetTargetProperty(angleAnimation, new PropertyPath("Angle"));
@@ -448,7 +448,7 @@ namespace JIGPuzzles
             scaleXAnimation.From = _scale.ScaleX;
             scaleXAnimation.To = 1;
             scaleXAnimation.Duration = duration;
-            scaleXAnimation.BeginTime = delayTimneSpan;
+            scaleXAnimation.BeginTime = delayTimeSpan;
             scaleXAnimation.EasingFunction = easingFunction;
             Storyboard.SetTarget(scaleXAnimation, _scale);
             Storyboard.SetTargetProperty(scaleXAnimation, new PropertyPath("ScaleX"));
@@ -458,7 +458,7 @@ namespace JIGPuzzles
             scaleYAnimation.From = _scale.ScaleY;
             scaleYAnimation.To = 1;
             scaleYAnimation.Duration = duration;
-            scaleYAnimation.BeginTime = delayTimneSpan;
+            scaleYAnimation.BeginTime = delayTimeSpan;
             scaleYAnimation.EasingFunction = easingFunction;
             Storyboard.SetTarget(scaleYAnimation, _scale);
             Storyboard.SetTargetProperty(scaleYAnimation, new PropertyPath("ScaleY"));
@@ -498,7 +498,7 @@ namespace JIGPuzzles
             Storyboard animationStoryboard = new Storyboard();
 
             Duration duration = new Duration(TimeSpan.FromMilliseconds(animationDuration));
-            TimeSpan delayTimneSpan = TimeSpan.FromMilliseconds(delay);
+            TimeSpan delayTimeSpan = TimeSpan.FromMilliseconds(delay);
 
             CubicEase easingFunction = new CubicEase();
             easingFunction.EasingMode = EasingMode.EaseOut;
@@ -507,7 +507,7 @@ namespace JIGPuzzles
             leftAnimation.From = Canvas.GetLeft(this);
             leftAnimation.To = position.X;
             leftAnimation.Duration = duration;
-            leftAnimation.BeginTime = delayTimneSpan;
+            leftAnimation.BeginTime = delayTimeSpan;
             leftAnimation.EasingFunction = easingFunction;
             leftAnimation.FillBehavior = FillBehavior.HoldEnd;
             Storyboard.SetTarget(leftAnimation, this);
@@ -518,7 +518,7 @@ namespace JIGPuzzles
             topAnimation.From = Canvas.GetTop(this);
             topAnimation.To = position.Y;
             topAnimation.Duration = duration;
-            topAnimation.BeginTime = delayTimneSpan;
+            topAnimation.BeginTime = delayTimeSpan;
             topAnimation.EasingFunction = easingFunction;
             topAnimation.FillBehavior = FillBehavior.HoldEnd;
             Storyboard.SetTarget(topAnimation, this);
@@ -529,7 +529,7 @@ namespace JIGPuzzles
             angleAnimation.From = _rotation.Angle;
             angleAnimation.To = angle;
             angleAnimation.Duration = duration;
-            angleAnimation.BeginTime = delayTimneSpan;
+            angleAnimation.BeginTime = delayTimeSpan;
             angleAnimation.EasingFunction = easingFunction;
             Storyboard.SetTarget(angleAnimation, _rotation);
             Storyboard.SetTargetProperty(angleAnimation, new PropertyPath("Angle"));
@@ -578,7 +578,7 @@ namespace JIGPuzzles
         public void Vaguely(int animationDuration, int delay)
         {
             Duration duration = new Duration(TimeSpan.FromMilliseconds(animationDuration));
-            TimeSpan delayTimneSpan = TimeSpan.FromMilliseconds(delay);
+            TimeSpan delayTimeSpan = TimeSpan.FromMilliseconds(delay);
 
             CubicEase easingFunction = new CubicEase();
             easingFunction.EasingMode = EasingMode.EaseIn;
@@ -591,7 +591,7 @@ namespace JIGPuzzles
             animation.From = 0;
             animation.To = 1;
             animation.Duration = duration;
-            animation.BeginTime = delayTimneSpan;
+            animation.BeginTime = delayTimeSpan;
             animation.EasingFunction = easingFunction;
             Storyboard.SetTarget(animation, this);
             Storyboard.SetTargetProperty(animation, new PropertyPath("Opacity"));
@@ -742,22 +742,22 @@ namespace JIGPuzzles
 
             // Each table is a list of x, y pairs laid along one edge 100 units long. It runs from
             // (0, 0) to (100, 0).
-            double[] specfilwo = new double[] { 
+            double[] curvedEdge = new double[] { 
                 0, 0,
                 35 , 15 , 37 , 5 , 37 , 5 , 40 , 0 , 38 , -5 , 38 , -5 , 20 , -20
                 , 50 , -20 , 50 , -20 , 80 , -20 , 62 , -5 , 62 , -5 , 60 , 0 , 63 , 5 , 63 , 5 , 65 , 15 , 100 , 0 } ;
 
-            double[] zahnevnp=new [] { 
+            double[] roundEdge=new [] { 
                 0 , 0 ,
                 42.3419 , 0 , 41.7474 , -0.3418 , 37.3275 , -3.0275 , 34.375 , -7.8877 , 34.375 , -13.4375 , 34.375
                 , -21.8944 , 41.2306 , -28.75 , 49.6875 , -28.75 , 58.1444 , -28.75 , 65 , -21.8944 , 65 , -13.4375 , 65
                 , -7.8877 , 62.0475 , -3.0275 , 57.6276 , -0.3418 , 57.0331 , 0 , 99.375 , 0 , 100 , 0 } ;
 
-            double[] omino=new double[] { 
+            double[] straightEdge=new double[] { 
                 0 , 0 , 50 , 0 , 100 , 0
             };
             // Any _nType other than 0 or 1 selects the straight three-point edge.
-            double[] workBase = App._nType == 0 ? specfilwo : App._nType == 1 ? zahnevnp : omino;
+            double[] workBase = App._nType == 0 ? curvedEdge : App._nType == 1 ? roundEdge : straightEdge;
             int steps= workBase.Length / 2;
             for (int i = 0; i < steps; i++)
             {

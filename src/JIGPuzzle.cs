@@ -59,7 +59,7 @@ namespace JIGPuzzles
         public double NubSize { get; set; }
         public double PieceHeight { get; set; }
         public double PieceWidth { get; set; }
-        public string GameTime { set { if (_gamTime != null) _gamTime.Text = value; } }
+        public string GameTime { set { if (_gameTime != null) _gameTime.Text = value; } }
         public int XSlices { get; set; }
         public int YSlices { get; set; }
         public int TimeCount { get; set; }
@@ -86,18 +86,18 @@ namespace JIGPuzzles
         }
         async void SpeedSet(double value)
         {
-            // The ratio is reset to 1.0 and the player paused for a short delay before the new
-            // ratio is applied; the delay reuses LEFT_Width, so it is 100 milliseconds.
+            // The ratio is reset to 1.0 and the player paused for 100 milliseconds before the new
+            // ratio is applied.
             _media.SpeedRatio = 1.0;
 
             // Playback resumes after the speed change only when media was actively playing; a
             // paused or stopped player stays as it is.
-            bool play = !isPlaying || isPaused ? false : true;
+            bool play = isPlaying && !isPaused;
             if (play) _media.Pause();
 
             // Because this method is async void, the setter returns before the new ratio takes
             // effect, and reading SpeedRatio straight after setting it can still give 1.0.
-            await Task.Delay(LEFT_Width);
+            await Task.Delay(100);
 
             _media.SpeedRatio = value;
 
@@ -149,7 +149,7 @@ namespace JIGPuzzles
         #region プライベートフィールド
         Image _image = new Image();
         MediaElement _media = new MediaElement();
-        TextBlock? _gamTime = null;
+        TextBlock? _gameTime = null;
         TextBlock? _textMsg = null;
         Canvas? _board = null;
         List<JIGPuzzlePiece>? _pieces = null;
@@ -230,11 +230,11 @@ namespace JIGPuzzles
 
             XSlices = App._XSlices;
             YSlices = App._YSlices;
-            // A narrow window or a stored grid below 2x2 falls back to LEFT_Width / 20 = 5 columns
-            // and 3 rows, and the fallback is written back to App.
+            // A narrow window or a stored grid below 2x2 falls back to 5 columns and 3 rows, and
+            // the fallback is written back to App.
             if (w < 600 || App._XSlices < 2 || App._YSlices < 2)
             {
-                XSlices = App._XSlices = LEFT_Width / 20;
+                XSlices = App._XSlices = 5;
                 YSlices = App._YSlices = 3;
             }
             NubSize = App._NubSize;
@@ -247,7 +247,7 @@ namespace JIGPuzzles
 
             _board = GetTemplateChild("Board") as Canvas;
 
-            _gamTime = GetTemplateChild("gameTime") as TextBlock;
+            _gameTime = GetTemplateChild("gameTime") as TextBlock;
             _textMsg = GetTemplateChild("textMsg") as TextBlock;
             // The message text sits 4 units below the bottom edge of the piece grid.
             Canvas.SetTop(_textMsg, (PieceHeight * YSlices) + 4);
@@ -670,7 +670,7 @@ namespace JIGPuzzles
             // new pieces time to be laid out.
             await Application.Current.Dispatcher.InvokeAsync(async () =>
             {
-                await Task.Delay(LEFT_Width);
+                await Task.Delay(100);
 
                 if (bscramble)
                     ScramblePuzzle();

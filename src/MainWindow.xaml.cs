@@ -44,7 +44,7 @@ namespace JIGPuzzles
         private bool isFirstImg = true;
         private bool isHoldUpdate = true;
         private bool isSpeedDisp = true;
-        private bool isPosisDisp = true;
+        private bool isPositionDisp = true;
         private bool isMaximized;
         private bool isCloseOK;
         private bool Transparency;
@@ -62,7 +62,7 @@ namespace JIGPuzzles
         /// <summary>
         /// The slider holds 0–100; the player takes 0.0–1.0.
         /// </summary>
-        private double VolumSlider { get { return sliderVolume.Value / 100; } }
+        private double VolumeSlider { get { return sliderVolume.Value / 100; } }
 
         private ColorTheme _Theme = new();
         private List<ColorData> vBackList = new();
@@ -169,7 +169,7 @@ namespace JIGPuzzles
             Settings.Default.VolumeMute = puzzle1.isMuted;
             Settings.Default.MediaPath = MediaPath;
             Settings.Default.Speed = isSpeedDisp;
-            Settings.Default.Position = isPosisDisp;
+            Settings.Default.Position = isPositionDisp;
             Settings.Default.Playrate = SpeedSlider;
             Settings.Default.SaveSetting();
 
@@ -196,14 +196,14 @@ namespace JIGPuzzles
         private async Task UpdateScene()
         {
             // 今のデータをリストへセットしておく
-            TimeSpan tt = puzzle1.Position;
-            if (isMusic) { Settings.Default.MovieList.Rep(puzzle1.Path, tt); }
+            TimeSpan pos = puzzle1.Position;
+            if (isMusic) { Settings.Default.MovieList.Rep(puzzle1.Path, pos); }
             else if (isVideo) 
             { 
-                Settings.Default.MovieList.Rep(puzzle1.Path, tt, puzzle1.isThumb ? puzzle1.vThumb1 : null);
+                Settings.Default.MovieList.Rep(puzzle1.Path, pos, puzzle1.isThumb ? puzzle1.vThumb1 : null);
 
                 // 動画なら、サムネイルを更新
-                await ThumbnailImage.SceneToFile(puzzle1.Path, App.WorkPath, tt, null, 200);
+                await ThumbnailImage.SceneToFile(puzzle1.Path, App.WorkPath, pos, null, 200);
                 await Settings.Default.MRUManage.ImageUpdate(puzzle1.Path);
             }
         }
@@ -248,15 +248,15 @@ namespace JIGPuzzles
             floatingTip.ImageList = puzzle1.vThumb2;
             // Restoring settings while isHoldUpdate is still true keeps the slider change handlers
             // from pushing values to the player; it is cleared only at the end.
-            puzzle1.Volume = VolumSlider;
+            puzzle1.Volume = VolumeSlider;
 
             isSpeedDisp = Settings.Default.Speed;
             SpeedSlider = Settings.Default.Playrate;
             sliderSpeedRatio.Visibility = isSpeedDisp ? Visibility.Visible : Visibility.Collapsed;
             SpeedRateDisp();
 
-            isPosisDisp = Settings.Default.Position;
-            sliderPosition.Visibility = isPosisDisp ? Visibility.Visible : Visibility.Collapsed;
+            isPositionDisp = Settings.Default.Position;
+            sliderPosition.Visibility = isPositionDisp ? Visibility.Visible : Visibility.Collapsed;
 
             puzzle1.isMuted = Settings.Default.VolumeMute;
 
@@ -348,12 +348,12 @@ namespace JIGPuzzles
                             // copied image gets its own file; two entries in the same tick would
                             // share a name and the later copy would overwrite it.
                             string path = Path.Combine(App.WorkPath, $"{DateTime.Now.ToUniversalTime().Ticks:x16}.png");
-                            string pth2 = Path.Combine(App.WorkPath, ThumbnailImage.NameConvert(item.strPath) + ".png");
+                            string thumbFile = Path.Combine(App.WorkPath, ThumbnailImage.NameConvert(item.strPath) + ".png");
                             // Entries whose thumbnail or media file is gone are left out of the
                             // list.
-                            if (File.Exists(pth2) && File.Exists(item.strPath))
+                            if (File.Exists(thumbFile) && File.Exists(item.strPath))
                             {
-                                File.Copy(pth2, path, true);
+                                File.Copy(thumbFile, path, true);
                                 // Each line is "Image:...>File:...>Pos:...>", with ">" as the
                                 // field separator.
                                 sb.Append($"Image:{path}>File:{item.strPath}>Pos:{new TimeSpan(item.Position)}>\n");
@@ -363,17 +363,17 @@ namespace JIGPuzzles
                     else if (isMusic) // 音楽専用
                     {
                         string path = Path.Combine(App.WorkPath, $"{DateTime.Now.ToUniversalTime().Ticks:x16}.png");
-                        string pth2 = Path.Combine(App.WorkPath, ThumbnailImage.NameConvert(puzzle1.Path) + ".png");
+                        string thumbFile = Path.Combine(App.WorkPath, ThumbnailImage.NameConvert(puzzle1.Path) + ".png");
                         // Without a stored thumbnail, the built-in music picture is written out in
                         // its place.
-                        if (File.Exists(pth2)) File.Copy(pth2, path, true);
+                        if (File.Exists(thumbFile)) File.Copy(thumbFile, path, true);
                         else
                         {
-                            BitmapImage qq = new BitmapImage(new Uri(@"pack://application:,,,/Images/music.png"));
+                            BitmapImage musicImage = new BitmapImage(new Uri(@"pack://application:,,,/Images/music.png"));
                             using (FileStream fs = new FileStream(path, FileMode.Create))
                             {
                                 PngBitmapEncoder encoder = new PngBitmapEncoder();
-                                encoder.Frames.Add(BitmapFrame.Create(qq));
+                                encoder.Frames.Add(BitmapFrame.Create(musicImage));
                                 encoder.Save(fs);
                             }
                         }
@@ -421,9 +421,9 @@ namespace JIGPuzzles
             SystemMenu.PlacementTarget = this;
             SystemMenu.CustomPopupPlacementCallback = placePopup;
 
-            System.Windows.Controls.MenuItem? item = ((System.Windows.Controls.ItemsControl)SystemMenu).Items[4] as System.Windows.Controls.MenuItem;
+            System.Windows.Controls.MenuItem? item = SystemMenu.Items[4] as System.Windows.Controls.MenuItem;
             if (null != item) item.IsEnabled = true;
-            item = ((System.Windows.Controls.ItemsControl)SystemMenu).Items[5] as System.Windows.Controls.MenuItem;
+            item = SystemMenu.Items[5] as System.Windows.Controls.MenuItem;
             // Recent files is enabled only when the list holds entries, and its submenu is rebuilt
             // on each open.
             if (null != item) item.IsEnabled = (0 < Settings.Default.MRUManage.Count);
@@ -462,7 +462,7 @@ namespace JIGPuzzles
                     if (n < 0) await OpenMedia(msgData);
                     else
                     {
-                        App.StartTime = TimeSpan.TryParse(msgData.Substring(n + 1), out TimeSpan dd) ? dd : TimeSpan.Zero;
+                        App.StartTime = TimeSpan.TryParse(msgData.Substring(n + 1), out TimeSpan time) ? time : TimeSpan.Zero;
                         await OpenMedia(msgData.Substring(0, n));
                     }
                 });
@@ -533,11 +533,11 @@ namespace JIGPuzzles
                 Rect rc = ControlLibrary.Libs.GetScreen(Handle);
                 // Left and Top are in device-independent units; multiplying by the primary scale
                 // gives pixels, relative to the screen's origin.
-                double slupX = Left * SystemDpi - rc.Left;
-                double slupY = Top * SystemDpi - rc.Top;
+                double windowX = Left * SystemDpi - rc.Left;
+                double windowY = Top * SystemDpi - rc.Top;
                 ControlLibrary.Libs.BorderSize(out int wx, out int wy);
-                double startX = slupX + (wx + offX) * rate;
-                double startY = slupY + (wy + offY) * rate;
+                double startX = windowX + (wx + offX) * rate;
+                double startY = windowY + (wy + offY) * rate;
 
                 // Viewbox values are fractions of the whole image, e.g. x 480 on a 1920-wide
                 // screen gives 0.25.
@@ -620,9 +620,9 @@ namespace JIGPuzzles
         {
             // Board size in pixels, e.g. 10 x 6 pieces of the current piece size.
             Size size = new Size(App._PieceWidth * App._XSlices, App._PieceHeight * App._YSlices);
-            // The offsets 110 and 32 match the left column width and the board's top margin in the
-            // layout, scaled to the primary screen's pixels.
-            if (!GetBackground(out ImageBrush? brs, size, (int)(110 * SystemDpi), (int)(32 * SystemDpi))) return;
+            // The offsets match the left column width and the board's top margin in the layout,
+            // scaled to the primary screen's pixels.
+            if (!GetBackground(out ImageBrush? brs, size, (int)(JIGPuzzle.COL_Offset * SystemDpi), (int)(JIGPuzzle.ROW_Offset * SystemDpi))) return;
 
             try
             {
@@ -787,7 +787,7 @@ namespace JIGPuzzles
         // 音量
         private void sliderVolume_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-            puzzle1.Volume = VolumSlider;
+            puzzle1.Volume = VolumeSlider;
             sliderVolume.ToolTip = sliderVolumeTip();
         }
         private string sliderVolumeTip()
@@ -854,14 +854,14 @@ namespace JIGPuzzles
         // 残り時間
         private void positionText_MouseDown(object? sender, MouseButtonEventArgs e)
         {
-            isPosisDisp = !isPosisDisp;
-            sliderPosition.Visibility = isPosisDisp ? Visibility.Visible : Visibility.Collapsed;
+            isPositionDisp = !isPositionDisp;
+            sliderPosition.Visibility = isPositionDisp ? Visibility.Visible : Visibility.Collapsed;
             SliderSizeChange();
         }
         private void SliderSizeChange(bool delay = true)
         {
             // Only resized when the position bar is visible in an expanded video panel.
-            if ((!UseControl) || (!isPosisDisp) || (!expVideo.IsExpanded)) return;
+            if ((!UseControl) || (!isPositionDisp) || (!expVideo.IsExpanded)) return;
 
             DpiScale dpi= ControlLibrary.Libs.GetDpi(Handle);
             double rate = dpi.DpiScaleX / SystemDpi; // ウインドウ移動時のみ取得できるので
@@ -918,7 +918,7 @@ namespace JIGPuzzles
         private void play_Executed(object sender, ExecutedRoutedEventArgs e)
         {
             if (!UseControl) return;
-            puzzle1.Volume = VolumSlider;
+            puzzle1.Volume = VolumeSlider;
             puzzle1.SpeedRatio = SpeedSlider;
             puzzle1.Play();
             changePlayButton(true, false);
@@ -1158,7 +1158,7 @@ namespace JIGPuzzles
             btn1.Background = btn2.Background = btn3.Background = btn4.Background = backOff;
         }
 
-        private async void rbtn1_Click(object sender, RoutedEventArgs e)
+        private async void rtype_Click(object sender, RoutedEventArgs e)
         {
             // スライス形状に対応したボタン
             if (sender is not System.Windows.Controls.RadioButton btn) return;

@@ -23,7 +23,7 @@ namespace JIGPuzzles.Properties {
         private static Settings defaultInstance = new Settings();
 
         public static Settings Default => defaultInstance;
-        private bool _control = true;
+        private bool _expVideo = true;
         /// <summary>
         /// Secret mode keeps its own file, so its choices never overwrite the normal settings.
         /// </summary>
@@ -49,8 +49,8 @@ namespace JIGPuzzles.Properties {
         }
 
         public bool ExpVideo {
-            get => _control;
-            set => SetProperty(ref _control, value);
+            get => _expVideo;
+            set => SetProperty(ref _expVideo, value);
         }
 
         public string MainWindow {
